@@ -274,8 +274,8 @@ namespace DalbeLix.Core.Protocol
             {
                 Timestamp=DateTime.Now,
                 Kind=relay 
-                    ? DigitalUploadKind.Relay 
-                    : DigitalUploadKind.Input,
+                    ? DigitalUploadKind.Do 
+                    : DigitalUploadKind.Di,
                 UnitId=unitId,
                 Values=values,
                 RawFrame=(byte[])frame.Clone(),
