@@ -18,7 +18,7 @@ public sealed class AoChannelViewModel : ObservableObject
     /// These defaults are not derived from the default type, because the ChannelType setter does
     /// not run at construction.
     /// </summary>
-    private AoChannelTypeDefinition _channelType = AoChannelTypeDefinition.Get(AoChannelType.PfvSegment);
+    private AoChannelTypeDefinition _channelType = AoChannelTypeDefinition.Get(AoChannelType.Current4To20mA);
     private string _displayUnit = "mA";
     private double _rangeMin = 4;
     private double _rangeMax = 20;

@@ -164,7 +164,7 @@ namespace DalbeLix.Wpf.Models
         public void Apply(SceneSavedRule saved, bool reserved)
         {
             var model = saved.Rule;
-            _name = saved.Name; _enabled = model.Enabled; _count = Math.Max(1, model.ConditionCount); _logic = model.Logic;
+            _name = saved.Name; _enabled = model.Enabled; _count = Math.Max(1, (int)model.ConditionCount); _logic = model.Logic;
             // This reverses the encoding in ToSaved. Byte 5 becomes mode 2 with RepeatCount "5",
             // and bytes 0 and 1 leave RepeatCount at "2".
             _execution = model.Execution > 1 ? 2 : model.Execution;

@@ -37,7 +37,7 @@ public sealed class TemperatureChannelViewModel : ObservableObject
         Family = family;
         CurveColor = color;
         TemperatureChannelTypeOptions = new ObservableCollection<OptionItem<ushort>>();
-        if (family == TemperatureSensorFamily.Pt)
+        if (family == TemperatureSensorFamily.Pt100OrPt1000)
         {
             Scale = 1;
             Minimum = -200;
@@ -157,7 +157,7 @@ public sealed class TemperatureChannelViewModel : ObservableObject
         get
         {
             // Any family that is not Pt or Ntc is labelled as a thermocouple.
-            if (Family == TemperatureSensorFamily.Pt)
+            if (Family == TemperatureSensorFamily.Pt100OrPt1000)
             {
                 return LocalizationService.Text("TemperaturePtType");
             }

@@ -20,7 +20,7 @@ namespace DalbeLix.Wpf.ViewModels
         /// two overlap for DoIrrigationOverlapSeconds. Each zone still gets DoIrrigationMinutes in
         /// total: for 10 min and a 30 s overlap, that is 30 s shared and then 570 s alone.
         /// </summary>
-        private async Task RunDiOutputAutomationAsync(CancellationToken token)
+        private async Task RunIrrigationAsync(CancellationToken token)
         {
             var states = new bool[DoChannels.Count];
             // With one channel there is nothing to hand over to, so it stays on and the pattern is
@@ -47,7 +47,7 @@ namespace DalbeLix.Wpf.ViewModels
         /// Step sequence: exactly one channel is on at a time, and each step lasts DoStepTenths
         /// tenths of a second.
         /// </summary>
-        private async Task RunDiOutputAutomationV3Async(CancellationToken token)
+        private async Task RunMarqueeAsync(CancellationToken token)
         {
             var states = new bool[DoChannels.Count];
             while (true)
@@ -61,6 +61,31 @@ namespace DalbeLix.Wpf.ViewModels
                     await ApplyDoPatternAsync(states, token);
                     await DelayTenthsAsync(DoStepTenths, token);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Flow sequence: channels switch on one after another and stay on, then all switch off;
+        /// each step lasts DoStepTenths tenths of a second.
+        /// </summary>
+        private async Task RunFlowAsync(CancellationToken token)
+        {
+            var states = new bool[DoChannels.Count];
+            while (true)
+            {
+                for (int active = 0; active < states.Length; active++)
+                {
+                    token.ThrowIfCancellationRequested();
+                    states[active] = true;
+                    DoModeDetailText = "正在执行 " + DoChannels[active].Code;
+                    await ApplyDoPatternAsync(states, token);
+                    await DelayTenthsAsync(DoStepTenths, token);
+                }
+                token.ThrowIfCancellationRequested();
+                for (int i = 0; i < states.Length; i++) states[i] = false;
+                DoModeDetailText = "全部关闭";
+                await ApplyDoPatternAsync(states, token);
+                await DelayTenthsAsync(DoStepTenths, token);
             }
         }
     }

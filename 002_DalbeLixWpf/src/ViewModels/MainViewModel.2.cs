@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using DalbeLix.Core.Logging;
 using DalbeLix.Core.Models;
 using DalbeLix.Core.Protocol;
 using DalbeLix.Core.Services;
@@ -53,6 +52,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             var path = LogicSceneStore.DevicePath(serial);
             var doc = await Task.Run(() => File.Exists(path) ? LogicSceneStore.Read(path) : EmptyScenes());
             if (version == _sceneLoadVersion && serial == SerialNumber) ApplyScenes(doc);
+            foreach (var bank in EventRuleBanks)
+            {
+                var eventPath = EventRuleStore.DevicePath(serial, bank.Kind);
+                var events = await Task.Run(() => File.Exists(eventPath) ? EventRuleStore.Read(eventPath, bank.Kind) : null);
+                if (version != _sceneLoadVersion || serial != SerialNumber) return;
+                for (var i = 0; i < bank.Rules.Count; i++) bank.Rules[i].Apply(events == null ? new EventRule() : events.Rules[i], events?.Names[i]);
+                bank.View.Refresh();
+            }
         }
         catch (Exception ex) { if (version == _sceneLoadVersion) EventRuleError(ex); }
         finally { SetEventBusy(false); }
@@ -62,6 +69,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (SceneRules is null) return;
         foreach (var r in SceneRules.Rules) r.RefreshOptions();
         SceneRules.View.Refresh();
+        foreach (var bank in EventRuleBanks) { foreach (var r in bank.Rules) r.RefreshOptions(); bank.View.Refresh(); }
     }
     private void EventRuleError(Exception ex)
     {

@@ -6,11 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
-using DalbeLix.Core.Modbus;
 using DalbeLix.Core.Models;
-using DalbeLix.Core.Protocols;
 using DalbeLix.Core.Services;
-using DalbeLix.Core.Transports;
 using DalbeLix.Wpf.Infrastructure;
 using DalbeLix.Wpf.Models;
 
@@ -127,8 +124,8 @@ namespace DalbeLix.Wpf.ViewModels
             BaudRates = Options(new[] { 1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200 });
             Parities = new ObservableCollection<OptionItem<Parity>> { new OptionItem<Parity>("None / 无校验", Parity.None), new OptionItem<Parity>("Even / 偶校验", Parity.Even), new OptionItem<Parity>("Odd / 奇校验", Parity.Odd) };
             StopBitsOptions = new ObservableCollection<OptionItem<StopBits>> { new OptionItem<StopBits>("1", StopBits.One), new OptionItem<StopBits>("1.5", StopBits.OnePointFive), new OptionItem<StopBits>("2", StopBits.Two) };
-            RelayModes = new ObservableCollection<OptionItem<RelayWorkMode>> { new OptionItem<RelayWorkMode>("正常模式", RelayWorkMode.Normal), new OptionItem<RelayWorkMode>("本机非锁", RelayWorkMode.LocalNoLock), new OptionItem<RelayWorkMode>("本机自锁", RelayWorkMode.LocalSelfLock), new OptionItem<RelayWorkMode>("本机互锁", RelayWorkMode.LocalInterlock) };
-            Rs485Modes = new ObservableCollection<OptionItem<Rs485WorkMode>> { new OptionItem<Rs485WorkMode>("485 从机模式", Rs485WorkMode.Slave), new OptionItem<Rs485WorkMode>("透传模式", Rs485WorkMode.Passthrough) };
+            RelayModes = new ObservableCollection<OptionItem<RelayWorkMode>> { new OptionItem<RelayWorkMode>("正常模式", RelayWorkMode.Normal), new OptionItem<RelayWorkMode>("本机非锁", RelayWorkMode.LocalMomentary), new OptionItem<RelayWorkMode>("本机自锁", RelayWorkMode.LocalSelfLock), new OptionItem<RelayWorkMode>("本机互锁", RelayWorkMode.LocalInterlock) };
+            Rs485Modes = new ObservableCollection<OptionItem<Rs485WorkMode>> { new OptionItem<Rs485WorkMode>("485 从机模式", Rs485WorkMode.Slave), new OptionItem<Rs485WorkMode>("透传模式", Rs485WorkMode.Transparent) };
             MomentaryModes = new ObservableCollection<OptionItem<ushort>> { new OptionItem<ushort>("正常", (ushort)0), new OptionItem<ushort>("点动闪开", (ushort)1), new OptionItem<ushort>("点动闪闭", (ushort)2) };
             AiUnitOptions = new ObservableCollection<string> { "%", "V", "mA", "℃", "MPa", "kPa", "Pa", "mm", "cm", "m" };
             AiColorOptions = new ObservableCollection<AiColorOption> { new AiColorOption("#0A6FF0"), new AiColorOption("#0BB45B"), new AiColorOption("#F59E0B"), new AiColorOption("#EF4444"), new AiColorOption("#8B5CF6"), new AiColorOption("#14B8A6"), new AiColorOption("#64748B") };

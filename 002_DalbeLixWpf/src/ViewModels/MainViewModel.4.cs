@@ -214,15 +214,15 @@ namespace DalbeLix.Wpf.ViewModels
         }
         public bool IsUploadFormatRtu
         {
-            get { return SelectedUploadFormat==ActiveUploadFormat.Rtu; }
+            get { return SelectedUploadFormat==ActiveUploadFormat.ModbusRtu; }
             // Setting false does nothing. Another format becomes selected only when its own flag
             // is set to true.
-            set { if(value) SelectedUploadFormat=ActiveUploadFormat.Rtu; }
+            set { if(value) SelectedUploadFormat=ActiveUploadFormat.ModbusRtu; }
         }
         public bool IsUploadFormatTcp
         {
-            get { return SelectedUploadFormat==ActiveUploadFormat.Tcp; }
-            set { if(value) SelectedUploadFormat=ActiveUploadFormat.Tcp; }
+            get { return SelectedUploadFormat==ActiveUploadFormat.ModbusTcp; }
+            set { if(value) SelectedUploadFormat=ActiveUploadFormat.ModbusTcp; }
         }
         public bool IsUploadFormatJson
         {
@@ -325,7 +325,7 @@ namespace DalbeLix.Wpf.ViewModels
                     if(UnitId<1||UnitId>255) throw new ArgumentException("Unit ID必须为1–255（255为广播地址）");
                     NetworkConnectionSettings tcp=new NetworkConnectionSettings { Host=IpAddress,Port=TcpPort,UnitId=(byte)UnitId,TimeoutMs=TimeoutMs,RetryIdentificationOnce=NetworkRetry,AutoReconnect=AutoReconnect,MinimumRequestGapMs=CommandGapMs };
                     discoveryNetworkSettings=tcp;
-                    _transport=new ModbusTcpTransport(tcp); unit=(byte)UnitId; retry=NetworkRetry; _activeConnectionKind=ConnectionKind.NetworkTcp;
+                    _transport=new ModbusTcpTransport(tcp); unit=(byte)UnitId; retry=NetworkRetry; _activeConnectionKind=ConnectionKind.Network;
                 }
                 // The handlers are attached before ConnectAsync so that traffic during connect,
                 // discovery and identification is logged.

@@ -6,13 +6,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using DalbeLix.Core.Configuration;
 using DalbeLix.Core.Models;
 using DalbeLix.Core.Protocol;
 using DalbeLix.Core.Transport;
 using DalbeLix.Wpf.Infrastructure;
 using DalbeLix.Wpf.Models;
-using DalbeLix.Wpf.Services;
 
 namespace DalbeLix.Wpf.ViewModels
 {
@@ -31,11 +29,11 @@ namespace DalbeLix.Wpf.ViewModels
         private void LoadAiRange(AiChannelViewModel channel)
         {
             string prefix = "AI" + channel.Number.ToString("00") + ".";
-            // Stored types outside the Voltage..VoltageTransmitter span fall back to Voltage. This
-            // relies on the enum values being contiguous.
-            int typeValue = (int)_preferenceStore.GetDouble(SerialNumber, prefix + "ChannelType", (double)AiChannelType.Voltage);
-            if (typeValue < (int)AiChannelType.Voltage || typeValue > (int)AiChannelType.VoltageTransmitter)
-                typeValue = (int)AiChannelType.Voltage;
+            // Stored types outside the Current4To20mA..Voltage0To100V span fall back to
+            // Current4To20mA. This relies on the enum values being contiguous.
+            int typeValue = (int)_preferenceStore.GetDouble(SerialNumber, prefix + "ChannelType", (double)AiChannelType.Current4To20mA);
+            if (typeValue < (int)AiChannelType.Current4To20mA || typeValue > (int)AiChannelType.Voltage0To100V)
+                typeValue = (int)AiChannelType.Current4To20mA;
             channel.ChannelType = AiChannelTypeDefinition.Get((AiChannelType)typeValue);
             channel.DisplayUnit = _preferenceStore.GetString(SerialNumber, prefix + "Unit", channel.ChannelType.Unit);
             // Raw limits are stored as doubles and truncated to int on load.
@@ -77,14 +75,14 @@ namespace DalbeLix.Wpf.ViewModels
         private void LoadAoChannelSettings(AoChannelViewModel channel)
         {
             string prefix = "AO" + channel.Number.ToString("00") + ".";
-            int typeValue = (int)_preferenceStore.GetDouble(SerialNumber, prefix + "ChannelType", (double)AoChannelType.Current20);
-            // Stored types outside Voltage10..Current20 fall back to Current20.
-            if (typeValue < (int)AoChannelType.Voltage10 || typeValue > (int)AoChannelType.Current20)
-                typeValue = (int)AoChannelType.Current20;
+            int typeValue = (int)_preferenceStore.GetDouble(SerialNumber, prefix + "ChannelType", (double)AoChannelType.Current4To20mA);
+            // Stored types outside Voltage0To10V..Current4To20mA fall back to Current4To20mA.
+            if (typeValue < (int)AoChannelType.Voltage0To10V || typeValue > (int)AoChannelType.Current4To20mA)
+                typeValue = (int)AoChannelType.Current4To20mA;
             channel.ChannelType = AoChannelTypeDefinition.Get((AoChannelType)typeValue);
-            // Default ranges: Current20 is 4–20, Voltage5 is 0–5, and every other type is 0–10.
-            double min = channel.ChannelType.Type == AoChannelType.Current20 ? 4.0 : 0.0;
-            double max = channel.ChannelType.Type == AoChannelType.Voltage5 ? 5.0 : channel.ChannelType.Type == AoChannelType.Current20 ? 20.0 : 10.0;
+            // Default ranges: Current4To20mA is 4–20, Voltage0To5V is 0–5, and every other type is 0–10.
+            double min = channel.ChannelType.Type == AoChannelType.Current4To20mA ? 4.0 : 0.0;
+            double max = channel.ChannelType.Type == AoChannelType.Voltage0To5V ? 5.0 : channel.ChannelType.Type == AoChannelType.Current4To20mA ? 20.0 : 10.0;
             channel.DisplayUnit = _preferenceStore.GetString(SerialNumber, prefix + "Unit", channel.ChannelType.Unit);
             channel.RangeMin = _preferenceStore.GetDouble(SerialNumber, prefix + "RangeMin", min);
             channel.RangeMax = _preferenceStore.GetDouble(SerialNumber, prefix + "RangeMax", max);
@@ -135,11 +133,11 @@ namespace DalbeLix.Wpf.ViewModels
         }
         private void DisconnectBecauseOfFailure()
         {
-            // Continuous DO in Alternate or Flow mode takes priority. Its intent survives the
+            // Continuous DO in Marquee or Flow mode takes priority. Its intent survives the
             // cleanup and a dedicated reconnect loop restores it. Both flags are evaluated before
             // cleanup so they reflect the state at the moment of failure.
-            bool doContinuous = _continuousDoIntent && _requestedDoMode.HasValue && (_requestedDoMode.Value == DoAutomationMode.Alternate || _requestedDoMode.Value == DoAutomationMode.Flow);
-            bool network = doContinuous || (_activeConnectionKind == ConnectionKind.Tcp && AutoReconnect);
+            bool doContinuous = _continuousDoIntent && _requestedDoMode.HasValue && (_requestedDoMode.Value == DoAutomationMode.Marquee || _requestedDoMode.Value == DoAutomationMode.Flow);
+            bool network = doContinuous || (_activeConnectionKind == ConnectionKind.Network && AutoReconnect);
             CleanupConnection(doContinuous);
             if (doContinuous)
             {
@@ -452,17 +450,17 @@ namespace DalbeLix.Wpf.ViewModels
             IsLogPaused = false;
             CommunicationLogEntry latest = null;
             // On resume, all buffered entries are appended and the list is trimmed back to 2000.
-            // The newest entry is selected only when page 7 is showing.
+            // The newest entry is selected only when the log page is showing.
             while (_pausedCommunicationLogs.Count > 0) { latest = _pausedCommunicationLogs.Dequeue(); CommunicationLogs.Add(latest); }
             while (CommunicationLogs.Count > 2000) CommunicationLogs.RemoveAt(0);
-            if (latest != null && SelectedPage == 7) SelectedLog = latest;
+            if (latest != null && IsLogPage) SelectedLog = latest;
             RelayCommand.Refresh();
         }
         private void AddCommunicationLogEntry(CommunicationLogEntry entry, bool selectLatest)
         {
             CommunicationLogs.Add(entry);
             while (CommunicationLogs.Count > 2000) CommunicationLogs.RemoveAt(0);
-            if (selectLatest && SelectedPage == 7) SelectedLog = entry;
+            if (selectLatest && IsLogPage) SelectedLog = entry;
             RelayCommand.Refresh();
         }
         private bool FilterLog(object item)
@@ -507,7 +505,7 @@ namespace DalbeLix.Wpf.ViewModels
         /// inclusive.
         /// </summary>
         private static ushort ToUShort(int value, int min, int max, string name) { if (value < min || value > max) throw new ArgumentException(name + "必须为" + min.ToString() + "–" + max.ToString()); return (ushort)value; }
-        private static string DirectionText(TrafficDirection direction) { switch (direction) { case TrafficDirection.Send: return "发送"; case TrafficDirection.Receive: return "接收"; case TrafficDirection.Unsolicited: return "主动上传"; case TrafficDirection.Error: return "异常"; default: return "信息"; } }
+        private static string DirectionText(TrafficDirection direction) { switch (direction) { case TrafficDirection.Transmit: return "发送"; case TrafficDirection.Receive: return "接收"; case TrafficDirection.Unsolicited: return "主动上传"; case TrafficDirection.Error: return "异常"; default: return "信息"; } }
         private static string FunctionText(byte function) { switch (function) { case 0x01: return "01 读线圈"; case 0x02: return "02 读离散输入"; case 0x03: return "03 读保持寄存器"; case 0x04: return "04 读输入寄存器"; case 0x05: return "05 写单线圈"; case 0x06: return "06 写单寄存器"; case 0x0F: return "0F 写多个线圈"; case 0x10: return "10 写多个寄存器"; default: return function == 0 ? "系统信息" : function.ToString("X2") + " 功能码"; } }
         /// <summary>
         /// Always quotes the value and doubles embedded quotes. A null value becomes an empty

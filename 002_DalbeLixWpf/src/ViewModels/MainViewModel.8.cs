@@ -310,7 +310,7 @@ namespace DalbeLix.Wpf.ViewModels
                 string type = LocalizationService.Text("TemperatureUnknownType");
                 if (_capabilities != null)
                 {
-                    if (_capabilities.TemperatureFamily == TemperatureSensorFamily.Pt) { type = LocalizationService.Text("TemperaturePtType"); }
+                    if (_capabilities.TemperatureFamily == TemperatureSensorFamily.Pt100OrPt1000) { type = LocalizationService.Text("TemperaturePtType"); }
                     else if (_capabilities.TemperatureFamily == TemperatureSensorFamily.Ntc) { type = LocalizationService.Text("TemperatureNtcType"); }
                     else if (_capabilities.TemperatureFamily == TemperatureSensorFamily.Thermocouple) { type = LocalizationService.Text("TemperatureThermocoupleType"); }
                 }
@@ -388,7 +388,7 @@ namespace DalbeLix.Wpf.ViewModels
             for (int index = 0; index < count; index++)
             {
                 string color = AiColorOptions[index % AiColorOptions.Count].Value;
-                int defaultDecimals = capabilities.TemperatureFamily == TemperatureSensorFamily.Pt ? 2 : 1;
+                int defaultDecimals = capabilities.TemperatureFamily == TemperatureSensorFamily.Pt100OrPt1000 ? 2 : 1;
                 // Preference keys use the 1-based channel number, so index 2 reads
                 // "Temperature.3.Decimals". The value is stored as a double and truncated to int.
                 // The default is 2 decimals for Pt and 1 for the other families.

@@ -21,7 +21,7 @@ namespace DalbeLix.Wpf.ViewModels;
 public sealed partial class MainViewModel
 {
     /// <summary>
-    /// Builds the measurement list for the current meter mode. Three-phase three-wire mode drops
+    /// Builds the measurement list for the current meter mode. Single-phase mode drops
     /// reactive and apparent power and energy.
     /// </summary>
     private void RefreshPowerMeasurementOptions(PowerMeasurementKind selected)
@@ -32,17 +32,17 @@ public sealed partial class MainViewModel
         PowerMeasurements.Add(new OptionItem<PowerMeasurementKind>(LocalizationService.Text("PowerActivePower"), PowerMeasurementKind.ActivePower));
         // Also true when _capabilities is null, so the full list is shown before a device is
         // known.
-        if (_capabilities?.PowerMeterMode != PowerMeterMode.ThreePhaseThreeWire)
+        if (_capabilities?.PowerMeterMode != PowerMeterMode.SinglePhase)
         {
             PowerMeasurements.Add(new OptionItem<PowerMeasurementKind>(LocalizationService.Text("PowerReactivePower"), PowerMeasurementKind.ReactivePower));
             PowerMeasurements.Add(new OptionItem<PowerMeasurementKind>(LocalizationService.Text("PowerApparentPower"), PowerMeasurementKind.ApparentPower));
         }
         PowerMeasurements.Add(new OptionItem<PowerMeasurementKind>(LocalizationService.Text("PowerFactor"), PowerMeasurementKind.PowerFactor));
-        bool microGrid = _capabilities?.PowerMeterMode == PowerMeterMode.ThreePhaseThreeWire;
-        // Energy is labelled plain "energy" in three-phase three-wire mode and "active energy"
+        bool microGrid = _capabilities?.PowerMeterMode == PowerMeterMode.SinglePhase;
+        // Energy is labelled plain "energy" in single-phase mode and "active energy"
         // otherwise.
         PowerMeasurements.Add(new OptionItem<PowerMeasurementKind>(LocalizationService.Text(microGrid ? "PowerEnergy" : "PowerActiveEnergy"), PowerMeasurementKind.Energy));
-        if (_capabilities?.PowerMeterMode != PowerMeterMode.ThreePhaseThreeWire)
+        if (_capabilities?.PowerMeterMode != PowerMeterMode.SinglePhase)
         {
             PowerMeasurements.Add(new OptionItem<PowerMeasurementKind>(LocalizationService.Text("PowerReactiveEnergy"), PowerMeasurementKind.ReactiveEnergy));
             PowerMeasurements.Add(new OptionItem<PowerMeasurementKind>(LocalizationService.Text("PowerApparentEnergy"), PowerMeasurementKind.ApparentEnergy));
@@ -70,7 +70,7 @@ public sealed partial class MainViewModel
         PowerSamples.Clear();
         bool has = capabilities?.HasPowerMonitoring ?? false;
         // Without power monitoring, two ordinary circuits are shown as placeholders.
-        bool ordinary = !has || capabilities!.PowerMeterMode == PowerMeterMode.Ordinary;
+        bool ordinary = !has || capabilities!.PowerMeterMode == PowerMeterMode.ThreePhase;
         int count = has ? capabilities!.PowerCircuitCount : 2;
         for (int i = 0; i < count; i++) PowerCircuits.Add(new PowerCircuitViewModel(i, ordinary));
         if (!ordinary)
@@ -94,7 +94,7 @@ public sealed partial class MainViewModel
         // 1 uses index 7, and circuit 3 phase 0 wraps to index 1.
         string[] colors = ["#0A6FF0", "#0BB45B", "#F59E0B", "#EF4444", "#8B5CF6", "#14B8A6", "#64748B", "#2563EB"];
         bool multi = measurement is PowerMeasurementKind.Voltage or PowerMeasurementKind.Current;
-        bool ordinary = _capabilities?.HasPowerMonitoring != true || _capabilities.PowerMeterMode == PowerMeterMode.Ordinary;
+        bool ordinary = _capabilities?.HasPowerMonitoring != true || _capabilities.PowerMeterMode == PowerMeterMode.ThreePhase;
         bool independent = !ordinary && measurement == PowerMeasurementKind.Frequency;
         int rows = independent ? PowerFrequencies.Count : PowerCircuits.Count;
         for (int c = 0; c < rows; c++)

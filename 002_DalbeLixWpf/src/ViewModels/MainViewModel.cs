@@ -137,8 +137,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     AddCommunicationLogEntry(entry, false);
                 }
             }
-            // Follows the newest entry only when the log is live and page 7 is shown.
-            if (!IsLogPaused && SelectedPage == 7 && batch.Count > 0)
+            // Follows the newest entry only when the log is live and the log page is shown.
+            if (!IsLogPaused && IsLogPage && batch.Count > 0)
                 SelectedLog = batch[batch.Count - 1];
         });
     }
@@ -466,5 +466,31 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             catch (Exception ex) { EventRuleError(ex); }
             finally { SetEventBusy(false); }
         }, () => !_eventOperationRunning);
+        // One bank per event-rule kind, joined like the scene bank: validate the selected rule,
+        // save the bank to this device's file.
+        EventRuleBanks = ((EventRuleKind[])Enum.GetValues(typeof(EventRuleKind))).Select(kind => new EventRuleBankViewModel(kind, EventRuleError)).ToArray();
+        foreach (var bank in EventRuleBanks)
+        {
+            var current = bank;
+            current.ValidateCommand = new RelayCommand(() =>
+            {
+                try { current.Selected.ToModel(); ShowAutomationResult("AutomationModifyResult", "OperationSuccess", LocalizationService.Text("AutomationValidationSuccess"), true); }
+                catch (Exception ex) { EventRuleError(ex); }
+            }, () => current.Selected != null && !_eventOperationRunning);
+            current.SaveCommand = new AsyncRelayCommand(async () =>
+            {
+                SetEventBusy(true);
+                try
+                {
+                    var document = new EventRuleDocument { Format = "RALBELOR-EVENT-RULES", Version = 1, Kind = current.Kind, Names = current.Rules.Select(r => r.PersistedName).ToArray(), Rules = current.Rules.Select(r => r.ToModel()).ToArray() };
+                    var path = EventRuleStore.DevicePath(SerialNumber, current.Kind);
+                    await Task.Run(() => EventRuleStore.Write(path, document));
+                    current.View.Refresh(); ShowAutomationResult("AutomationModifyResult", "OperationSuccess", LocalizationService.Text("AutomationModifySuccess"), true);
+                }
+                catch (Exception ex) { EventRuleError(ex); }
+                finally { SetEventBusy(false); }
+            }, () => !_eventOperationRunning);
+        }
     }
+    public EventRuleBankViewModel[] EventRuleBanks { get; private set; }
 }
