@@ -28,7 +28,7 @@ namespace DalbeLix.Wpf.Infrastructure
     /// "&lt;base&gt;.N.seg" lies "&lt;base&gt;.record": RECORDING while it runs, FINISHED once
     /// stopped, then the serial. Export reads the segments back into one workbook.
     /// </summary>
-    public abstract class RecordService<T> : IDisposable
+    public abstract class RecordService : IDisposable
     {
         const int SegmentRows = 100000;
         const int SheetRows = 1000000;
@@ -214,7 +214,7 @@ namespace DalbeLix.Wpf.Infrastructure
         }
     }
 
-    public sealed class AiRecordService : RecordService<AiSample>
+    public sealed class AiRecordService : RecordService
     {
         public static readonly string DefaultRootDirectory = Root("AI");
         public AiRecordService() : base("AI", "AI") { }
@@ -239,7 +239,7 @@ namespace DalbeLix.Wpf.Infrastructure
         static string[] Titles(IList<AiChannelViewModel> channels) { return channels.Select(c => c.DisplayTitle + " (" + c.DisplayUnit + ")").ToArray(); }
     }
 
-    public sealed class TemperatureRecordService : RecordService<TemperatureSample>
+    public sealed class TemperatureRecordService : RecordService
     {
         public static readonly string DefaultRootDirectory = Root("Temperature");
         public TemperatureRecordService() : base("Temperature", "温度") { }
@@ -257,7 +257,7 @@ namespace DalbeLix.Wpf.Infrastructure
         }
     }
 
-    public sealed class PowerRecordService : RecordService<PowerSample>
+    public sealed class PowerRecordService : RecordService
     {
         public static readonly string DefaultRootDirectory = Root("Power");
         PowerMeterMode _mode;

@@ -3,14 +3,12 @@ namespace DalbeLix.Wpf.Infrastructure
     /// <summary>Scene step types as the codec stores them; DoBits (1) opens the DO channels of its mask.</summary>
     public enum SceneStepKind : byte
     {
-        None = 0,
         DoBits = 1
     }
 
     /// <summary>Scene condition types; Value (4) takes its value from an AO channel.</summary>
     public enum SceneConditionKind : byte
     {
-        None = 0,
         Value = 4
     }
 

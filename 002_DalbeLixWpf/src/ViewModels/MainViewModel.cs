@@ -414,6 +414,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
     public LogicSceneBankViewModel SceneRules { get; private set; }
+    public EventRuleBankViewModel[] EventRuleBanks { get; private set; }
     /// <summary>
     /// Compares by reference, so any new DeviceService instance counts as a new session. Cached
     /// timer and scene snapshots and both read-attempt flags are then cleared.
@@ -492,5 +493,4 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }, () => !_eventOperationRunning);
         }
     }
-    public EventRuleBankViewModel[] EventRuleBanks { get; private set; }
 }
