@@ -160,6 +160,7 @@ namespace DalbeLix.Tests
             var record = new TemperatureRecordService { DirectoryPath = _dir };
             record.Start("SN2", TimeSpan.FromMilliseconds(200), channels);
             record.Append(new TemperatureSample { Timestamp = DateTime.Now, Values = new[] { 21.5 } }, null);
+            record.Append(new TemperatureSample { Timestamp = DateTime.Now, Values = new[] { double.NaN } }, null);
             Thread.Sleep(300);
             record.Append(new TemperatureSample { Timestamp = DateTime.Now, Values = new[] { 99.0 } }, null);
             Assert.False(record.IsRecording);
@@ -167,9 +168,10 @@ namespace DalbeLix.Tests
             var target = Path.Combine(_dir, "t.xlsx");
             await record.ExportAsync(target, channels, "SN2", "TC");
             var rows = Workbook(target);
-            Assert.Equal(3, rows.Count);
+            Assert.Equal(4, rows.Count);
             Assert.Equal("T01 (°C)", rows[1]["B"]);
             Assert.Equal(21.5, Convert.ToDouble(rows[2]["B"]));
+            Assert.Null(rows[3]["B"]);
         }
 
         [Fact]
@@ -210,20 +212,21 @@ namespace DalbeLix.Tests
             var channels = new[] { new AiChannelViewModel(0, null) };
             var record = new AiRecordService();
             record.Start(serial, 1, TimeSpan.MaxValue, channels);
-            record.Append(new AiSample { Timestamp = DateTime.Now, EngineeringValues = new[] { 7.25 } }, null);
-            await record.StopAsync();
-            // Leave the files as a crashed run would: the marker still says RECORDING.
-            var crashed = record.Segments[0].Replace(".1.seg", "") + "X";
-            File.Copy(record.Segments[0], crashed + ".1.seg");
+            for (int i = 0; i < 5; i++) record.Append(new AiSample { Timestamp = DateTime.Now, EngineeringValues = new[] { i + 0.25 } }, null);
+            // Leave the files as a crash leaves them: never stopped, the marker at RECORDING, the last line cut short.
+            var crashed = record.CurrentFile.Replace(".1.seg", "") + "X";
+            using (var live = new FileStream(record.CurrentFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var copy = File.Create(crashed + ".1.seg")) live.CopyTo(copy);
+            File.AppendAllText(crashed + ".1.seg", DateTime.Now.Ticks + "\t5.2");
             File.WriteAllLines(crashed + ".record", new[] { "RECORDING", serial });
             try
             {
                 Assert.Equal(1, await AiRecordService.RecoverIncompleteAsync(serial, channels, "M", CancellationToken.None));
-                Assert.Equal(7.25, Convert.ToDouble(Workbook(crashed + ".xlsx")[2]["B"]));
+                Assert.Equal(new[] { 0.25, 1.25, 2.25, 3.25, 4.25 }, Workbook(crashed + ".xlsx").Skip(2).Select(r => Convert.ToDouble(r["B"])));
                 Assert.Equal("FINISHED", File.ReadAllLines(crashed + ".record")[0]);
                 Assert.Equal(0, await AiRecordService.RecoverIncompleteAsync(serial, channels, "M", CancellationToken.None));
             }
-            finally { foreach (var file in Directory.GetFiles(AiRecordService.DefaultRootDirectory, "AI_" + serial + "*")) File.Delete(file); }
+            finally { record.Dispose(); foreach (var file in Directory.GetFiles(AiRecordService.DefaultRootDirectory, "AI_" + serial + "*")) File.Delete(file); }
         }
     }
 }

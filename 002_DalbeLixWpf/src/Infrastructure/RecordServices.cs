@@ -24,9 +24,10 @@ namespace DalbeLix.Wpf.Infrastructure
 
     /// <summary>
     /// Writes samples to segment files as they come, one line each (ticks, then the values,
-    /// tab-separated), so a record of days never sits in memory. Beside the segments of a record
-    /// "&lt;base&gt;.N.seg" lies "&lt;base&gt;.record": RECORDING while it runs, FINISHED once
-    /// stopped, then the serial. Export reads the segments back into one workbook.
+    /// tab-separated) and on disk once appended, so a record of days never sits in memory and a
+    /// crash loses none of it. Beside the segments of a record "&lt;base&gt;.N.seg" lies
+    /// "&lt;base&gt;.record": RECORDING while it runs, FINISHED once stopped, then the serial.
+    /// Export reads the segments back into one workbook.
     /// </summary>
     public abstract class RecordService : IDisposable
     {
@@ -64,6 +65,7 @@ namespace DalbeLix.Wpf.Infrastructure
                 _segments.Clear(); Error = null; _rows = 0; _duration = duration;
                 Directory.CreateDirectory(DirectoryPath);
                 _base = Path.Combine(DirectoryPath, _prefix + "_" + SafeName(serial) + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff", CultureInfo.InvariantCulture));
+                CurrentFile = _base + ".1.seg";
                 File.WriteAllLines(_base + ".record", new[] { "RECORDING", serial ?? "" }, new UTF8Encoding(false));
                 lock (Active) Active.Add(_base);
                 _recording = true;
@@ -84,7 +86,7 @@ namespace DalbeLix.Wpf.Infrastructure
                     {
                         _writer?.Dispose();
                         CurrentFile = _base + "." + (_segments.Count + 1) + ".seg";
-                        _writer = new StreamWriter(new FileStream(CurrentFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite), new UTF8Encoding(false));
+                        _writer = new StreamWriter(new FileStream(CurrentFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite), new UTF8Encoding(false)) { AutoFlush = true };
                         _segments.Add(CurrentFile); _rows = 0;
                     }
                     _writer.WriteLine(time.Ticks.ToString(CultureInfo.InvariantCulture) + "\t" + string.Join("\t", values.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
@@ -139,7 +141,7 @@ namespace DalbeLix.Wpf.Infrastructure
         {
             return Task.Run(async () =>
             {
-                long count = segments.Sum(s => (long)File.ReadLines(s).Count());
+                long count = Rows(segments, token).LongCount();
                 var sheets = new Dictionary<string, object>();
                 for (long sheet = 0; sheet == 0 || sheet * SheetRows < count; sheet++)
                 {
@@ -147,7 +149,9 @@ namespace DalbeLix.Wpf.Infrastructure
                     sheets.Add("Sheet" + (sheet + 1), Header(serial, model, titles).Concat(Rows(segments, token).Skip((int)skip).Take(SheetRows)));
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target)));
-                await MiniExcel.SaveAsAsync(target, sheets, printHeader: false, overwriteFile: true, cancellationToken: token).ConfigureAwait(false);
+                // A cancelled or failed export leaves no broken workbook behind.
+                try { await MiniExcel.SaveAsAsync(target, sheets, printHeader: false, overwriteFile: true, cancellationToken: token).ConfigureAwait(false); }
+                catch { try { File.Delete(target); } catch { } throw; }
             }, token);
         }
 
@@ -169,18 +173,24 @@ namespace DalbeLix.Wpf.Infrastructure
         static IEnumerable<Dictionary<string, object>> Rows(string[] segments, CancellationToken token)
         {
             foreach (var segment in segments)
-                using (var reader = new StreamReader(new FileStream(segment, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8))
+                using (var stream = new FileStream(segment, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var reader = new StreamReader(stream, Encoding.UTF8))
                     for (string line; (line = reader.ReadLine()) != null;)
                     {
                         token.ThrowIfCancellationRequested();
+                        // A crash can cut the last line short: a line with no line end is left out.
+                        if (reader.EndOfStream && stream.Seek(-1, SeekOrigin.End) >= 0 && stream.ReadByte() != '\n') break;
                         var fields = line.Split('\t');
                         var row = new Dictionary<string, object>();
                         row["C0"] = new DateTime(long.Parse(fields[0], CultureInfo.InvariantCulture)).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-                        for (int i = 1; i < fields.Length; i++) row["C" + i] = double.Parse(fields[i], CultureInfo.InvariantCulture);
+                        for (int i = 1; i < fields.Length; i++) row["C" + i] = Cell(double.Parse(fields[i], CultureInfo.InvariantCulture));
                         for (int i = fields.Length; i < 4; i++) row["C" + i] = null;
                         yield return row;
                     }
         }
+
+        /// <summary>NaN and infinity (an open sensor) have no number in a workbook and stay empty.</summary>
+        static object Cell(double value) { return double.IsNaN(value) || double.IsInfinity(value) ? null : (object)value; }
 
         /// <summary>Exports every unfinished record of serial under root to "&lt;base&gt;.xlsx" and marks it finished.</summary>
         protected static async Task<int> RecoverAsync(string root, string serial, string model, string[] titles, CancellationToken token)
