@@ -212,9 +212,12 @@ namespace DalbeLix.Tests
                 var timers = await s.Device.ReadAutomationRulesAsync(modes, None);
                 Assert.All(timers, t => Assert.Equal(AutomationTriggerMode.Weekly, t.TriggerMode));
                 timers = Enumerable.Range(0, 50).Select(i => new AutomationRule { Year = 2026, Month = 1, Day = 1 }).ToArray();
+                timers[48] = new AutomationRule { TriggerMode = AutomationTriggerMode.Weekly, WeekdayMask = 0x41, Action = AutomationAction.Close, Hour = 12, DoMask = 1 };
                 timers[49] = new AutomationRule { Enabled = true, TriggerMode = AutomationTriggerMode.Sunrise, WeekdayMask = 0x41, Action = AutomationAction.Close, DoMask = 8 };
                 await s.Device.WriteAutomationRulesAsync(timers, None);
-                var read = await s.Device.ReadAutomationRulesAsync(None);
+                // As a PC with no saved timer preferences reads them: every hint is Point.
+                var read = await s.Device.ReadAutomationRulesAsync(Enumerable.Repeat(AutomationTriggerMode.Point, 50).ToArray(), None);
+                Assert.Equal(new object[] { false, 1u }, new object[] { read[48].Enabled, read[48].DoMask });
                 Assert.Equal(AutomationRuleCodec.Encode(timers[49]), AutomationRuleCodec.Encode(read[49]));
 
                 foreach (EventRuleKind kind in Enum.GetValues(typeof(EventRuleKind)))

@@ -355,6 +355,7 @@ namespace DalbeLix.Wpf.ViewModels
             if (name == null) return;
             // null means the dialog was cancelled. A whitespace-only name is stored as empty.
             channel.Name = string.IsNullOrWhiteSpace(name) ? string.Empty : name.Trim();
+            channel.BeginNameEdit();
             _nameStore.Set(SerialNumber, channel.Kind, channel.Number, channel.Name);
         }
 

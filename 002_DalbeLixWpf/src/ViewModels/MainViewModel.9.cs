@@ -116,7 +116,7 @@ public sealed partial class MainViewModel
     private void StartPowerAcquisition()
     {
         // Does nothing while already running, so a second loop is never started.
-        if (!CanRead || !HasPowerMonitoring || PowerRunning) return;
+        if (!IsConnected || _device == null || !HasPowerMonitoring || PowerRunning) return;
         PowerSamples.Clear();
         try
         {
