@@ -179,7 +179,7 @@ namespace DalbeLix.Wpf.Infrastructure
                     {
                         token.ThrowIfCancellationRequested();
                         // A crash can cut the last line short: a line with no line end is left out.
-                        if (reader.EndOfStream && stream.Seek(-1, SeekOrigin.End) >= 0 && stream.ReadByte() != '\n') break;
+                        if (reader.EndOfStream && stream.Seek(-1, SeekOrigin.Current) >= 0 && stream.ReadByte() != '\n') break;
                         var fields = line.Split('\t');
                         var row = new Dictionary<string, object>();
                         row["C0"] = new DateTime(long.Parse(fields[0], CultureInfo.InvariantCulture)).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
