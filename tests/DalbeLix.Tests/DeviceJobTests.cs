@@ -60,6 +60,9 @@ namespace DalbeLix.Tests
                 Assert.Equal("L5840A0001TEST", found.SerialNumber);
                 Assert.Equal(8, found.DoCount);
             }
+            // A temperature series reads its count as two decimal digits, 7 and 9 included.
+            using (var s = await Connect("--sn", "AP170A0001TEST"))
+                Assert.Equal(17, (await s.Device.IdentifyAsync(false, None)).TemperatureCount);
         }
 
         [Fact]

@@ -90,8 +90,11 @@ namespace DalbeLix.Core.Protocol
                 InterfaceName=InterfaceName(sn[4])
             };
 
-            int q1=Quantity(sn[2]);
-            int q2=Quantity(sn[3]);
+            // Temperature series read characters 2–3 as decimal digits, so Quantity is not used
+            // for them ('7' and '9' are valid there).
+            bool decimalCount=result.ModelCode=='P' || result.ModelCode=='N' || result.ModelCode=='T';
+            int q1=decimalCount?0:Quantity(sn[2]);
+            int q2=decimalCount?0:Quantity(sn[3]);
 
             // Model codes are case-sensitive: 'a' and 'A' (or 'b' and 'B') select different
             // models.
