@@ -118,6 +118,15 @@ namespace DalbeLix.Tests
         }
 
         [Fact]
+        public void PollingIntervalsParseInTheirUnitAndRefuseWhatIsOutOfRange()
+        {
+            var invariant = System.Globalization.CultureInfo.InvariantCulture;
+            Assert.True(MonitoringTimeOptions.TryParseMilliseconds("1.5", MonitoringTimeOptions.SecondMultiplier, invariant, out int ms));
+            Assert.Equal(1500, ms);
+            Assert.False(MonitoringTimeOptions.TryParseMilliseconds("1e25", MonitoringTimeOptions.MinuteMultiplier, invariant, out ms));
+        }
+
+        [Fact]
         public void ChartEnvelopeKeepsExtremesPerPixelColumn()
         {
             Assert.Equal(Enumerable.Range(5, 10), ChartEnvelope.Select(5, 15, 100, i => i));

@@ -91,6 +91,9 @@ namespace DalbeLix.Wpf.Models
             // 15.
             if (!decimal.TryParse(text, NumberStyles.Float, primary, out value) &&
                 !decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)) return false;
+            // Any unit is at least 1 ms, so a value beyond the maximum is refused before the
+            // multiplication, which could otherwise overflow the decimal.
+            if (value > MaximumPollingIntervalMs || value < -MaximumPollingIntervalMs) return false;
             // Midpoint values round away from zero, e.g. 0.1005 s becomes 100.5 and then 101 ms.
             decimal ms = decimal.Round(value * unitMultiplier, 0, MidpointRounding.AwayFromZero);
             // The range is checked on the decimal before the cast, so the int conversion cannot
