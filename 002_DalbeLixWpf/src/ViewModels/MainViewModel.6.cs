@@ -22,10 +22,12 @@ namespace DalbeLix.Wpf.ViewModels
             if (!ValidateDoModeParameters()) return;
             // Awaiting the old run lets its catch and finally finish before the new source and
             // task are stored. The device state may have changed during that await, so
-            // CanUseDoAutomation is checked again afterwards.
+            // CanUseDoAutomation is checked again afterwards, and a start made during the await
+            // supersedes this one.
+            var start = ++_doModeStartVersion;
             var previousTask = CancelDoAutomation();
             if (previousTask != null) await previousTask.ConfigureAwait(true);
-            if (!CanUseDoAutomation()) return;
+            if (start != _doModeStartVersion || !CanUseDoAutomation()) return;
             _continuousDoIntent = mode == DoAutomationMode.Marquee || mode == DoAutomationMode.Flow;
             _requestedDoMode = mode;
             StartDoAutomationWorker(mode);

@@ -39,6 +39,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     bool _eventOperationRunning;
     int _eventOperationCount;
     int _sceneLoadVersion;
+    int _doModeStartVersion;
     object _ruleSession;
     readonly SynchronizationContext _ui;
     IModbusTransport _transport;
