@@ -27,11 +27,11 @@ public string Name{get=>_hasDefaultName?string.Format(LocalizationService.Text("
 set{_hasDefaultName=false;_name=value;OnPropertyChanged(nameof(Name));}}public string PersistedName=>_hasDefaultName?null:_name;internal bool Reserved{get;set;}
 /// <summary>
 /// A slot counts as free only when it is unreserved and every field equals these literal values.
-/// The dates must equal today, so the result depends on the current date.
+/// Start and end must fall on one date, whichever day the default rule was made on.
 /// </summary>
 internal bool IsAvailable=>!Reserved&&!Enabled&&_hasDefaultName&&Mode==1&&Source==1&&Channel==1&&State==0&&Comparison==0&&Action==1&&
 ValueA=="0"&&ValueB=="0"&&OpenSeconds=="1"&&CloseSeconds=="1"&&HoldSeconds=="0"&&DebounceSeconds=="0"&&
-ExitSeconds=="0"&&ActionSeconds=="0"&&StartTime=="08:00:00"&&EndTime=="09:00:00"&&StartDate==DateTime.Today&&EndDate==DateTime.Today&&
+ExitSeconds=="0"&&ActionSeconds=="0"&&StartTime=="08:00:00"&&EndTime=="09:00:00"&&StartDate==EndDate&&
 DoChannels.All(d=>!d.IsSelected);
 public bool Enabled{get=>_rule.Enabled;set{if(_rule.Enabled!=value){_rule.Enabled=value;OnPropertyChanged(nameof(Enabled));}}}
 /// <summary>
