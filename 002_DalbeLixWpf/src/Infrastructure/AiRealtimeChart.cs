@@ -37,8 +37,10 @@ public sealed class AiRealtimeChart : FrameworkElement
         // flag, so the chart redraws at most once per tick, however many samples arrive in
         // between.
         _timer.Tick += (_,__) => { if (_dirty) { _dirty = false; InvalidateVisual(); } };
-        Loaded += (_,__) => _timer.Start();
-        Unloaded += (_,__) => _timer.Stop();
+        // The sample collection is hooked only while loaded, so a closed or discarded chart is
+        // not kept alive by the view model's collection.
+        Loaded += (_,__) => { if(Samples is INotifyCollectionChanged s){ s.CollectionChanged-=SamplesChanged; s.CollectionChanged+=SamplesChanged; } _dirty = true; _timer.Start(); };
+        Unloaded += (_,__) => { if(Samples is INotifyCollectionChanged s) s.CollectionChanged-=SamplesChanged; _timer.Stop(); };
         MouseMove += (_,e)=>{_mouse=e.GetPosition(this);_hovering=true;_dirty=true;};
         MouseLeave += (_,__)=>{_hovering=false;_dirty=true;};
         SizeChanged += (_,__)=>_dirty=true;

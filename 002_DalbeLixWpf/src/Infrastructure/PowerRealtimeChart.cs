@@ -62,6 +62,10 @@ namespace DalbeLix.Wpf.Infrastructure
             ClipToBounds = true;
             MouseMove += delegate(object sender, MouseEventArgs e) { _mouse = e.GetPosition(this); InvalidateVisual(); };
             MouseLeave += delegate { _mouse = null; InvalidateVisual(); };
+            // The collections and series are hooked only while loaded, so a closed or discarded
+            // chart is not kept alive by the view model's collections.
+            Loaded += delegate { foreach (INotifyCollectionChanged c in new INotifyCollectionChanged[] { Samples, Series }) if (c != null) { c.CollectionChanged -= CollectionChanged; c.CollectionChanged += CollectionChanged; } ObserveSeries(Series); InvalidateVisual(); };
+            Unloaded += delegate { foreach (INotifyCollectionChanged c in new INotifyCollectionChanged[] { Samples, Series }) if (c != null) c.CollectionChanged -= CollectionChanged; ObserveSeries(null); };
         }
 
         /// <summary>

@@ -44,10 +44,12 @@ public sealed class TemperatureRealtimeChart : FrameworkElement
         // turns them into at most one InvalidateVisual, so redraws never exceed ten per second
         // however fast samples arrive.
         _timer.Tick += (_, _) => { if (_dirty) { _dirty = false; InvalidateVisual(); } };
-        Loaded += (_, _) => _timer.Start();
+        // The sample collection is hooked only while loaded, so a closed or discarded chart is
+        // not kept alive by the view model's collection.
+        Loaded += (_, _) => { if (Samples is INotifyCollectionChanged s) { s.CollectionChanged -= SamplesChanged; s.CollectionChanged += SamplesChanged; } _dirty = true; _timer.Start(); };
         // Stopping the timer while unloaded avoids ticks for a control that is not in the visual
         // tree.
-        Unloaded += (_, _) => _timer.Stop();
+        Unloaded += (_, _) => { if (Samples is INotifyCollectionChanged s) s.CollectionChanged -= SamplesChanged; _timer.Stop(); };
         MouseMove += (sender, e) => { _mouse = e.GetPosition(this); _hovering = true; _dirty = true; };
         MouseLeave += (_, _) => { _hovering = false; _dirty = true; };
         SizeChanged += (_, _) => _dirty = true;

@@ -276,7 +276,7 @@ namespace DalbeLix.Wpf.ViewModels
             watch.Stop();
             _ui.Post(_=>
             {
-                for (int i=0;i<values.Length;i++){DoChannels[i].IsOn=values[i];DoChannels[i].IsStale=false;}
+                for (int i=0;i<values.Length&&i<DoChannels.Count;i++){DoChannels[i].IsOn=values[i];DoChannels[i].IsStale=false;}
                 // ResponseMs covers only the device call, not the UI update.
                 ResponseMs=(int)watch.ElapsedMilliseconds;if(report)ShowInfo("DO状态已更新");
             }, null);
@@ -291,7 +291,7 @@ namespace DalbeLix.Wpf.ViewModels
             watch.Stop();
             _ui.Post(_=>
             {
-                for(int i=0;i<values.Length;i++){DiChannels[i].IsOn=values[i];DiChannels[i].IsStale=false;}
+                for(int i=0;i<values.Length&&i<DiChannels.Count;i++){DiChannels[i].IsOn=values[i];DiChannels[i].IsStale=false;}
                 ResponseMs=(int)watch.ElapsedMilliseconds;RaiseDiCounts();
                 if(report)ShowInfo("DI状态已更新");
             }, null);
@@ -482,7 +482,7 @@ namespace DalbeLix.Wpf.ViewModels
                 var folder=Directory.Exists(AiRecordDirectory)?AiRecordDirectory:AiRecordService.DefaultRootDirectory;
                 Directory.CreateDirectory(folder);
                 AiRecordDirectory=folder;
-                Process.Start(new ProcessStartInfo{FileName=folder,UseShellExecute=true});
+                Process.Start(new ProcessStartInfo{FileName=folder,UseShellExecute=true})?.Dispose();
             }
             catch(Exception ex)
             {

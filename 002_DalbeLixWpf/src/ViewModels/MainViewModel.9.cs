@@ -214,7 +214,9 @@ public sealed partial class MainViewModel
         _ui.Post(_ =>
         {
             // When the recorder hit its limit, this finalizes and exports on the UI thread.
-            // Otherwise, whoever cancelled the loop has already handled stopping.
+            // Whoever cancelled the loop has already handled stopping, and a newer session may
+            // be running by now, so a cancelled loop changes nothing here.
+            if (token.IsCancellationRequested) return;
             if (limitReached) { PowerExportProgress = LocalizationService.Text("PowerRecordCompleted"); StopPowerAcquisition(true); }
             else PowerRunning = false;
         }, null);
@@ -269,7 +271,7 @@ public sealed partial class MainViewModel
             PowerRecordDirectory = directory;
             // The path is quoted so explorer receives directories containing spaces as a single
             // argument.
-            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{directory}\"") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{directory}\"") { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) { ShowError(string.Format(LocalizationService.Text("PowerDirectoryOpenFailedFormat"), ex.Message)); }
     }

@@ -350,7 +350,7 @@ namespace DalbeLix.Wpf.ViewModels
                 Directory.CreateDirectory(target);
                 TemperatureRecordDirectory = target;
                 // The path is quoted so folders with spaces open correctly.
-                System.Diagnostics.Process.Start("explorer.exe", "\"" + target + "\"");
+                System.Diagnostics.Process.Start("explorer.exe", "\"" + target + "\"")?.Dispose();
             }
             catch (Exception ex)
             {
