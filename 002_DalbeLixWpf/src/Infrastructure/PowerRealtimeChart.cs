@@ -64,8 +64,19 @@ namespace DalbeLix.Wpf.Infrastructure
             MouseLeave += delegate { _mouse = null; InvalidateVisual(); };
             // The collections and series are hooked only while loaded, so a closed or discarded
             // chart is not kept alive by the view model's collections.
-            Loaded += delegate { foreach (INotifyCollectionChanged c in new INotifyCollectionChanged[] { Samples, Series }) if (c != null) { c.CollectionChanged -= CollectionChanged; c.CollectionChanged += CollectionChanged; } ObserveSeries(Series); InvalidateVisual(); };
-            Unloaded += delegate { foreach (INotifyCollectionChanged c in new INotifyCollectionChanged[] { Samples, Series }) if (c != null) c.CollectionChanged -= CollectionChanged; ObserveSeries(null); };
+            Loaded += delegate
+            {
+                if (Samples != null) { Samples.CollectionChanged -= CollectionChanged; Samples.CollectionChanged += CollectionChanged; }
+                if (Series != null) { Series.CollectionChanged -= CollectionChanged; Series.CollectionChanged += CollectionChanged; }
+                ObserveSeries(Series);
+                InvalidateVisual();
+            };
+            Unloaded += delegate
+            {
+                if (Samples != null) Samples.CollectionChanged -= CollectionChanged;
+                if (Series != null) Series.CollectionChanged -= CollectionChanged;
+                ObserveSeries(null);
+            };
         }
 
         /// <summary>
