@@ -65,8 +65,8 @@ namespace DalbeLix.Core.Models
         /// compare equal, for example when restoring a list selection.
         /// </summary>
         public override bool Equals(object obj)
-            =>(obj as AiChannelTypeDefinition)!=null &&
-              ((AiChannelTypeDefinition)obj).Type==Type;
+            =>obj is AiChannelTypeDefinition other &&
+              other.Type==Type;
         public override int GetHashCode()=>(int)Type;
 
         /// <summary>
@@ -139,8 +139,8 @@ namespace DalbeLix.Core.Models
 
         public override string ToString()=>Text;
         public override bool Equals(object obj)
-            =>(obj as AoChannelTypeDefinition)!=null &&
-              ((AoChannelTypeDefinition)obj).Type==Type;
+            =>obj is AoChannelTypeDefinition other &&
+              other.Type==Type;
         public override int GetHashCode()=>(int)Type;
 
         /// <summary>

@@ -9,13 +9,13 @@ namespace DalbeLix.Core.Protocol {
         public static bool TryParse(byte[] frame,string protocol,out DigitalUploadSnapshot snapshot){
             snapshot=null;
             if(frame==null||frame.Length<6||!ModbusCrc.IsValid(frame))return false;
-            byte function=frame[1];if(function!=0x01&&function!=0x02)return false;
+            byte function=frame[1];if(function!=ModbusFunctions.ReadCoils&&function!=ModbusFunctions.ReadDiscreteInputs)return false;
             int byteCount=frame[2];if(byteCount<1||byteCount>250||frame.Length!=byteCount+5)return false;
             bool[] values=new bool[byteCount*8];
             // Bits are least significant first: data byte 0x05 sets indexes 0 and 2. The array
             // always holds byteCount*8 values, including any padding bits.
             for(int index=0;index<values.Length;index++)values[index]=(frame[3+index/8]&(1<<(index%8)))!=0;
-            snapshot=new DigitalUploadSnapshot{Timestamp=DateTime.Now,Kind=function==0x01?DigitalUploadKind.Do:DigitalUploadKind.Di,UnitId=frame[0],Values=values,RawFrame=(byte[])frame.Clone(),Protocol=protocol??"Modbus RTU"};
+            snapshot=new DigitalUploadSnapshot{Timestamp=DateTime.Now,Kind=function==ModbusFunctions.ReadCoils?DigitalUploadKind.Do:DigitalUploadKind.Di,UnitId=frame[0],Values=values,RawFrame=(byte[])frame.Clone(),Protocol=protocol??"Modbus RTU"};
             return true;
         }
 
@@ -27,11 +27,11 @@ namespace DalbeLix.Core.Protocol {
             // The length field must cover unit, function, byte count and data, so it equals
             // byteCount+3.
             if(frame.Length!=pduLength+6||pduLength<4)return false;
-            byte function=frame[7];if(function!=0x01&&function!=0x02)return false;
+            byte function=frame[7];if(function!=ModbusFunctions.ReadCoils&&function!=ModbusFunctions.ReadDiscreteInputs)return false;
             int byteCount=frame[8];if(byteCount<1||byteCount>250||pduLength!=byteCount+3)return false;
             bool[] values=new bool[byteCount*8];
             for(int index=0;index<values.Length;index++)values[index]=(frame[9+index/8]&(1<<(index%8)))!=0;
-            snapshot=new DigitalUploadSnapshot{Timestamp=DateTime.Now,Kind=function==0x01?DigitalUploadKind.Do:DigitalUploadKind.Di,UnitId=frame[6],Values=values,RawFrame=(byte[])frame.Clone(),Protocol="Modbus TCP"};
+            snapshot=new DigitalUploadSnapshot{Timestamp=DateTime.Now,Kind=function==ModbusFunctions.ReadCoils?DigitalUploadKind.Do:DigitalUploadKind.Di,UnitId=frame[6],Values=values,RawFrame=(byte[])frame.Clone(),Protocol="Modbus TCP"};
             return true;
         }
     }

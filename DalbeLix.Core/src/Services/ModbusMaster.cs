@@ -117,7 +117,7 @@ namespace DalbeLix.Core.Services
         {
             var response = await ExchangeAsync(false, 255,
                 ModbusFunctions.ReadHoldingRegisters,
-                ModbusFrames.AddressAndCount(2100, 1), token, false).ConfigureAwait(false);
+                ModbusFrames.AddressAndCount(DeviceService.DeviceAddressRegister, 1), token, false).ConfigureAwait(false);
             if (response.Data.Length != 3 || response.Data[0] != 2)
             {
                 throw new ModbusFrameException("2100");
@@ -311,14 +311,14 @@ namespace DalbeLix.Core.Services
         private double _next;
         private int _period;
         private bool _first = true;
-        private readonly bool _resolution;
+        private readonly bool _periodBegun;
         public AcquisitionClock()
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 // Only a successful call is recorded, so Dispose calls timeEndPeriod only to pair
                 // with it.
-                _resolution = timeBeginPeriod(1) == 0;
+                _periodBegun = timeBeginPeriod(1) == 0;
             }
         }
         public static double NextDeadline(double previous, double now, int period)
@@ -370,7 +370,7 @@ namespace DalbeLix.Core.Services
                 else { Thread.SpinWait(32); }
             }
         }
-        public void Dispose() { if (_resolution) { timeEndPeriod(1); } }
+        public void Dispose() { if (_periodBegun) { timeEndPeriod(1); } }
     }
     public sealed class AcquisitionStatistics
     {

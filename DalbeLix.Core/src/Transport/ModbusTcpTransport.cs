@@ -95,7 +95,7 @@ namespace DalbeLix.Core.Transport {
                     if(_pending!=null)throw new ModbusException("已有Modbus请求正在等待响应");
                     // A one-register function 3 read with this exact data, sent to unit 255, is
                     // flagged so that a reply from any unit 1..254 can complete it.
-                    transaction=++_transaction; bool discovery=unitId==255&&functionCode==3&&data!=null&&data.Length==4&&data[0]==0x08&&data[1]==0x34&&data[2]==0&&data[3]==1;
+                    transaction=++_transaction; bool discovery=unitId==255&&functionCode==ModbusFunctions.ReadHoldingRegisters&&data!=null&&data.Length==4&&data[0]==0x08&&data[1]==0x34&&data[2]==0&&data[3]==1;
                     pending=new PendingRequest{TransactionId=transaction,UnitId=unitId,FunctionCode=functionCode,AddressDiscovery=discovery,Stopwatch=Stopwatch.StartNew(),Completion=new TaskCompletionSource<ModbusResponse>()};
                     _pending=pending;
                 }
@@ -190,9 +190,9 @@ namespace DalbeLix.Core.Transport {
         }
         private void ProcessJsonFrame(byte[] frame){DigitalUploadSnapshot upload;
             // JSON DO/DI uploads are logged as function 1/2, the same as the binary uploads.
-            if(JsonUploadProtocol.TryParseDigital(frame,_settings.UnitId,out upload)){_activity.RecordUpload(upload);Raise(TrafficDirection.Unsolicited,frame,upload.Kind==DigitalUploadKind.Do?"主动上传 DO":"主动上传 DI",upload.UnitId,upload.Kind==DigitalUploadKind.Do?(byte)0x01:(byte)0x02,0,true,true,"JSON");if(DigitalUploadReceived!=null)DigitalUploadReceived(this,upload);return;}
+            if(JsonUploadProtocol.TryParseDigital(frame,_settings.UnitId,out upload)){_activity.RecordUpload(upload);Raise(TrafficDirection.Unsolicited,frame,upload.Kind==DigitalUploadKind.Do?"主动上传 DO":"主动上传 DI",upload.UnitId,upload.Kind==DigitalUploadKind.Do?ModbusFunctions.ReadCoils:ModbusFunctions.ReadDiscreteInputs,0,true,true,"JSON");if(DigitalUploadReceived!=null)DigitalUploadReceived(this,upload);return;}
             // A getao message counts as valid traffic but raises no digital snapshot.
-            JsonUploadMessage message;if(JsonUploadProtocol.TryParse(frame,out message)&&message.Command=="getao"){_activity.RecordValidTraffic(DateTime.Now);Raise(TrafficDirection.Unsolicited,frame,"主动上传 AI",_settings.UnitId,3,0,true,true,"JSON");return;}
+            JsonUploadMessage message;if(JsonUploadProtocol.TryParse(frame,out message)&&message.Command=="getao"){_activity.RecordValidTraffic(DateTime.Now);Raise(TrafficDirection.Unsolicited,frame,"主动上传 AI",_settings.UnitId,ModbusFunctions.ReadHoldingRegisters,0,true,true,"JSON");return;}
             Raise(TrafficDirection.Error,frame,"JSON主动上传报文格式或命令无法识别",_settings.UnitId,0,0,true,false,"JSON");
         }
         /// <summary>

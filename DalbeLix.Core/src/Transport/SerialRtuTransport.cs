@@ -431,7 +431,7 @@ namespace DalbeLix.Core.Transport
             {
                 _activity.RecordUpload(digital);
                 Raise(TrafficDirection.Unsolicited, frame, digital.Kind == DigitalUploadKind.Do ? "主动上传 DO" : "主动上传 DI",
-                    digital.UnitId, digital.Kind == DigitalUploadKind.Do ? (byte)1 : (byte)2, 0, true, true, "JSON");
+                    digital.UnitId, digital.Kind == DigitalUploadKind.Do ? ModbusFunctions.ReadCoils : ModbusFunctions.ReadDiscreteInputs, 0, true, true, "JSON");
                 var handler = DigitalUploadReceived;
                 if (handler != null) handler(this, digital);
                 return;
@@ -442,7 +442,7 @@ namespace DalbeLix.Core.Transport
                 // An AI upload marks valid traffic only; it does not feed the upload interval or
                 // the quiet window.
                 _activity.RecordValidTraffic(DateTime.Now);
-                Raise(TrafficDirection.Unsolicited, frame, "主动上传 AI", _settings.DeviceAddress, 0x03, 0, true, true, "JSON");
+                Raise(TrafficDirection.Unsolicited, frame, "主动上传 AI", _settings.DeviceAddress, ModbusFunctions.ReadHoldingRegisters, 0, true, true, "JSON");
                 return;
             }
             Raise(TrafficDirection.Error, frame, "JSON主动上传报文格式或命令无法识别", _settings.DeviceAddress, 0, 0, true, false, "JSON");
@@ -500,7 +500,7 @@ namespace DalbeLix.Core.Transport
             // A reply from any other address is rejected, except for a request to address 255 with
             // function 3 and data 08 34 00 01, which accepts a reply from any address 1–254.
             if (frame == null || frame.Length < 5 || (frame[0] != unitId && (unitId != 255
-                || functionCode != 0x03 || requestData == null || requestData.Length != 4 || requestData[0] != 0x08
+                || functionCode != ModbusFunctions.ReadHoldingRegisters || requestData == null || requestData.Length != 4 || requestData[0] != 0x08
                 || requestData[1] != 0x34 || requestData[2] != 0 || requestData[3] != 0x01
                 || frame[0] <= 0 || frame[0] >= 255))) return false;
             // An exception reply counts as the answer only when it is exactly 5 bytes long.
