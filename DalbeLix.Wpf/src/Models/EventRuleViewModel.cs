@@ -17,7 +17,7 @@ public sealed class EventRuleViewModel:ObservableObject{
 /// While _refreshingOptions is set, the guarded setters drop writes that bound selectors may push
 /// back as option lists change.
 /// </summary>
-EventRule _rule=new EventRule();string _name;string _startTime;string _endTime;string _hold;string _debounce;string _exit;string _duration;string _a;string _b;string _open;string _close;bool _refreshingOptions;bool _hasDefaultName;
+EventRule _rule=new EventRule();string _name;string _startTime;string _endTime;string _hold;string _debounce;string _exit;string _duration;string _valueA;string _valueB;string _open;string _close;bool _refreshingOptions;bool _hasDefaultName;
 public EventRuleKind Kind{get;private set;}public int Index{get;private set;}public string IndexText=>(Index+1).ToString("00");
 /// <summary>
 /// With no stored name, the localized default uses the 1-based index, e.g. Index 4 gives 5.
@@ -54,7 +54,7 @@ public DateTime StartDate{get=>_rule.Start.Date;set{_rule.Start=value.Date;OnPro
 public DateTime EndDate{get=>_rule.End.Date;set{_rule.End=value.Date;OnPropertyChanged(nameof(EndDate));}}
 public string StartTime{get=>_startTime;set=>SetProperty(ref _startTime,value);}
 public string EndTime{get=>_endTime;set=>SetProperty(ref _endTime,value);}
-public string ValueA{get=>_a;set=>SetProperty(ref _a,value);}public string ValueB{get=>_b;set=>SetProperty(ref _b,value);}
+public string ValueA{get=>_valueA;set=>SetProperty(ref _valueA,value);}public string ValueB{get=>_valueB;set=>SetProperty(ref _valueB,value);}
 public string OpenSeconds{get=>_open;set=>SetProperty(ref _open,value);}public string CloseSeconds{get=>_close;set=>SetProperty(ref _close,value);}
 public string HoldSeconds{get=>_hold;set=>SetProperty(ref _hold,value);}public string DebounceSeconds{get=>_debounce;set=>SetProperty(ref _debounce,value);}
 public string ExitSeconds{get=>_exit;set=>SetProperty(ref _exit,value);}public string ActionSeconds{get=>_duration;set=>SetProperty(ref _duration,value);}
@@ -94,7 +94,7 @@ static void Add(ObservableCollection<OptionItem<int>> list,int value,string key)
 /// </summary>
 public void Apply(EventRule value,string name){_rule=value.Clone();_name=name;_hasDefaultName=string.IsNullOrWhiteSpace(name);Reserved=false;_startTime=value.Start.ToString("HH:mm:ss");_endTime=value.End.ToString("HH:mm:ss");
 // Tenths are shown as seconds in the current culture, e.g. HoldTenths 15 gives "1.5".
-_a=value.ValueA.ToString();_b=value.ValueB.ToString();_open=value.OpenSeconds.ToString();_close=value.CloseSeconds.ToString();_hold=(value.HoldTenths/10.0).ToString();
+_valueA=value.ValueA.ToString();_valueB=value.ValueB.ToString();_open=value.OpenSeconds.ToString();_close=value.CloseSeconds.ToString();_hold=(value.HoldTenths/10.0).ToString();
 _debounce=(value.DebounceTenths/10.0).ToString();_exit=(value.ExitTenths/10.0).ToString();_duration=(value.ActionTenths/10.0).ToString();
 // Each set bit selects a channel, e.g. DoMask 0x5 selects channels 1 and 3.
 for(int i=0;i<32;i++)DoChannels[i].IsSelected=(value.DoMask&(1u<<i))!=0;RefreshOptions();}
