@@ -419,7 +419,7 @@ namespace DalbeLix.Wpf.ViewModels
             OnPropertyChanged("TemperatureSelectedCurveCount");
         }
 
-        private async System.Threading.Tasks.Task ToggleTemperatureCorrectionAsync(object parameter)
+        private async Task ToggleTemperatureCorrectionAsync(object parameter)
         {
             var selected = parameter as TemperatureChannelViewModel;
             if (selected == null) { return; }
@@ -487,7 +487,7 @@ namespace DalbeLix.Wpf.ViewModels
             ShowInfo(string.Format(LocalizationService.Text("TemperatureDisplaySettingsSavedFormat"), channel.Code));
         }
 
-        private async System.Threading.Tasks.Task WriteTemperatureChannelTypeAsync(object parameter)
+        private async Task WriteTemperatureChannelTypeAsync(object parameter)
         {
             var channel = parameter as TemperatureChannelViewModel;
             if (channel == null || !channel.SupportsTemperatureChannelType || channel.IsTemperatureChannelTypePending) { return; }
@@ -523,7 +523,7 @@ namespace DalbeLix.Wpf.ViewModels
             }
         }
 
-        private async System.Threading.Tasks.Task CopyTemperatureChannelTypeAsync(object parameter)
+        private async Task CopyTemperatureChannelTypeAsync(object parameter)
         {
             var source = parameter as TemperatureChannelViewModel;
             if (source == null || !source.SupportsTemperatureChannelType || source.TemperatureChannelType == null || _temperatureChannelTypeCopying) { return; }

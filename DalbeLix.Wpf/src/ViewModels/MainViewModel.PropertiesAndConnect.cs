@@ -58,7 +58,7 @@ namespace DalbeLix.Wpf.ViewModels
         /// <summary>
         /// The "—" placeholder counts as not identified, just like a blank value.
         /// </summary>
-        public bool HasIdentifiedSerialNumber { get { return !string.IsNullOrWhiteSpace(SerialNumber)&&!string.Equals(SerialNumber,"—",System.StringComparison.Ordinal); } }
+        public bool HasIdentifiedSerialNumber { get { return !string.IsNullOrWhiteSpace(SerialNumber)&&!string.Equals(SerialNumber,"—",StringComparison.Ordinal); } }
         public string Model { get { return _model; } private set { SetProperty(ref _model,value,nameof(Model)); } }
         public string DeviceAddressText { get { return _deviceAddressText; } private set { SetProperty(ref _deviceAddressText,value,nameof(DeviceAddressText)); } }
         public int DoCount { get { return DoChannels.Count; } }

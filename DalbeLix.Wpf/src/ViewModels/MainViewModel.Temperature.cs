@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DalbeLix.Core.Models;
 using DalbeLix.Core.Protocol;
@@ -79,8 +82,8 @@ namespace DalbeLix.Wpf.ViewModels
             {
                 ShowError(string.Format(
                     LocalizationService.Text("TemperatureCorrectionRangeFormat"),
-                    channel.Minimum.ToString(System.Globalization.CultureInfo.CurrentCulture),
-                    channel.Maximum.ToString(System.Globalization.CultureInfo.CurrentCulture)));
+                    channel.Minimum.ToString(CultureInfo.CurrentCulture),
+                    channel.Maximum.ToString(CultureInfo.CurrentCulture)));
                 return;
             }
 
@@ -159,8 +162,8 @@ namespace DalbeLix.Wpf.ViewModels
         private static bool TryParseTemperatureValue(string value, out double result)
         {
             // Keep this tolerant of saved/other-culture decimal separators too.
-            return double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out result) ||
-                   double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out result);
+            return double.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out result) ||
+                   double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
         }
 
         private void RaiseTemperatureProperties()
@@ -196,18 +199,18 @@ namespace DalbeLix.Wpf.ViewModels
             TemperatureSamples.Clear();
             // The loop works on a snapshot, so later changes to TemperatureChannels do not affect
             // a running session.
-            var channels = new System.Collections.Generic.List<TemperatureChannelViewModel>(TemperatureChannels);
+            var channels = new List<TemperatureChannelViewModel>(TemperatureChannels);
             string serial = SerialNumber;
             TimeSpan duration = SelectedRecordDuration(TemperatureRecordDuration);
             _temperatureBuilder = CaptureTemperatureBuilder();
             // When a session exists, the source is linked to it so a disconnect also stops
             // acquisition.
-            _temperatureCts = _sessionCts == null ? new System.Threading.CancellationTokenSource() : System.Threading.CancellationTokenSource.CreateLinkedTokenSource(_sessionCts.Token);
+            _temperatureCts = _sessionCts == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(_sessionCts.Token);
             TemperatureRunning = true;
             var token = _temperatureCts.Token;
             _temperatureTask = StartTemperatureSessionAsync(channels, serial, duration, token, _temperatureGeneration);
         }
-        private async Task StartTemperatureSessionAsync(System.Collections.Generic.IList<TemperatureChannelViewModel> channels, string serial, TimeSpan duration, System.Threading.CancellationToken token, int generation)
+        private async Task StartTemperatureSessionAsync(IList<TemperatureChannelViewModel> channels, string serial, TimeSpan duration, CancellationToken token, int generation)
         {
             try
             {
@@ -218,7 +221,7 @@ namespace DalbeLix.Wpf.ViewModels
                 {
                     token.ThrowIfCancellationRequested();
                     _temperatureRecord.Start(serial, duration, channels);
-                }, System.Threading.CancellationToken.None).ConfigureAwait(true);
+                }, CancellationToken.None).ConfigureAwait(true);
                 TemperatureRecordFile = Path.GetFileName(_temperatureRecord.CurrentFile);
                 TemperatureRecordDirectory = _temperatureRecord.DirectoryPath;
                 TemperatureRecordElapsed = "00:00:00";
@@ -236,7 +239,7 @@ namespace DalbeLix.Wpf.ViewModels
             if (token.IsCancellationRequested) return;
             // LongRunning gives the loop its own thread, because the loop occupies that thread for
             // the whole session.
-            await Task.Factory.StartNew(() => TemperatureAcquisitionLoop(token, generation), System.Threading.CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            await Task.Factory.StartNew(() => TemperatureAcquisitionLoop(token, generation), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         private void PauseTemperatureAcquisition()

@@ -256,7 +256,7 @@ public sealed partial class MainViewModel
                 var enabled = fields[2] == "1";
                 var mode = (AutomationTriggerMode)int.Parse(fields[3], CultureInfo.InvariantCulture);
                 var words = new ushort[7];
-                for (var i = 0; i < words.Length; i++) words[i] = ushort.Parse(fields[4 + i], System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                for (var i = 0; i < words.Length; i++) words[i] = ushort.Parse(fields[4 + i], NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                 var rule = AutomationRuleCodec.Decode(words, mode);
                 // The enabled flag and mode from the file replace whatever the decode produced.
                 rule.Enabled = enabled;
