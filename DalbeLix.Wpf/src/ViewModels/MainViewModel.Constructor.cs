@@ -15,8 +15,6 @@ namespace DalbeLix.Wpf.ViewModels
 {
     public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
-        #region 主页面与普通按钮命令
-
         private string _aiAcquisitionStatus = "—";
         private string _temperatureAcquisitionStatus = "—";
         private string _aiRateWarning = "";
@@ -260,6 +258,5 @@ namespace DalbeLix.Wpf.ViewModels
         /// RelayCommand.Refresh makes them re-query CanExecute on every change.
         /// </summary>
         public bool IsConnected { get => _connected; private set { if (SetProperty(ref _connected, value)) { OnPropertyChanged(nameof(ConnectionStatusText)); OnPropertyChanged(nameof(ConnectionActionText)); OnPropertyChanged(nameof(CanRead)); OnPropertyChanged(nameof(CanDisconnect)); RelayCommand.Refresh(); } } }
-        #endregion
     }
 }
