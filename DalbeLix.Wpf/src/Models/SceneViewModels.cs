@@ -37,7 +37,7 @@ public bool Enabled{get=>_enabled;set{if(SetProperty(ref _enabled,value))OnPrope
 /// <summary>
 /// For AO, only signal types whose numeric value is at most 2 are offered.
 /// </summary>
-public AiChannelTypeDefinition[] Signals=>AiChannelTypeDefinition.All().Where(s=>!IsAo||(int)s.Type<=2).ToArray();
+public AiChannelTypeDefinition[] Signals=>AiChannelTypeDefinition.All().Where(s=>!IsAo||(int)s.Type<=(int)AoChannelType.Current4To20mA).ToArray();
 public string ValueLabel=>LocalizationService.Text(Enabled?"SceneActualValue":"SceneRawValue")+(Enabled&&!string.IsNullOrWhiteSpace(Unit)?" ("+Unit+")":"");
 public SceneScaleViewModel(){Apply(new SceneScale());}public void SetAo(bool ao){IsAo=ao;OnPropertyChanged(nameof(Signals));}
 public SceneScale ToModel(){var s=new SceneScale{Enabled=Enabled,Signal=Signal,Minimum=SceneInput.Number(Minimum),Maximum=SceneInput.Number(Maximum),Unit=Unit};s.Validate(IsAo);return s;}
